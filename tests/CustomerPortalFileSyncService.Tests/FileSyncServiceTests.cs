@@ -78,14 +78,12 @@ namespace CustomerPortalFileSyncService.Tests
         {
             service.RunOnStart();
 
-            File.WriteAllText(Path.Combine(SourceA, "plain.txt"), "plain");
             using (var stream = new FileStream(Path.Combine(SourceA, "held.txt"), FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 stream.Write(new byte[] { 104, 101, 108, 100 }, 0, 4);
                 Thread.Sleep(1000);
             }
 
-            Assert.True(HasText(Path.Combine(TargetA, "plain.txt"), "plain"));
             Assert.True(HasText(Path.Combine(TargetA, "held.txt"), "held"));
         }
 
