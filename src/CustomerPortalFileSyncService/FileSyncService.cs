@@ -60,7 +60,8 @@ namespace CustomerPortalFileSyncService
                 var watcher = new FileSystemWatcher(pair.Item1)
                 {
                     Filter = "*.*",
-                    NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite
+                    NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite,
+                    IncludeSubdirectories = true
                 };
                 watcher.Created += (sender, e) => OnFileCreated(sender, e, pair.Item1, pair.Item2);
                 watchers.Add(watcher);

@@ -76,6 +76,7 @@ namespace CustomerPortalFileSyncService.Tests
         [Fact]
         public void FileCreatedWhileRunningIsCopiedOnceFree()
         {
+            Directory.CreateDirectory(Path.Combine(SourceA, "sub"));
             service.RunOnStart();
 
             using (var stream = new FileStream(Path.Combine(SourceA, "held.txt"), FileMode.CreateNew, FileAccess.Write, FileShare.None))
@@ -83,8 +84,10 @@ namespace CustomerPortalFileSyncService.Tests
                 stream.Write(new byte[] { 104, 101, 108, 100 }, 0, 4);
                 Thread.Sleep(1000);
             }
+            File.WriteAllText(Path.Combine(SourceA, "sub", "c.txt"), "c");
 
             Assert.True(HasText(Path.Combine(TargetA, "held.txt"), "held"));
+            Assert.True(HasText(Path.Combine(TargetA, "sub", "c.txt"), "c"));
         }
 
         [Fact]
