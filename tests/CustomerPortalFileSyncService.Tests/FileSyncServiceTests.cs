@@ -79,9 +79,10 @@ namespace CustomerPortalFileSyncService.Tests
             Directory.CreateDirectory(Path.Combine(SourceA, "sub"));
             service.RunOnStart();
 
-            using (var stream = new FileStream(Path.Combine(SourceA, "held.txt"), FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var writer = new StreamWriter(new FileStream(Path.Combine(SourceA, "held.txt"), FileMode.CreateNew, FileAccess.Write, FileShare.None)))
             {
-                stream.Write(new byte[] { 104, 101, 108, 100 }, 0, 4);
+                writer.Write("held");
+                writer.Flush();
                 Thread.Sleep(1000);
             }
             File.WriteAllText(Path.Combine(SourceA, "sub", "c.txt"), "c");
